@@ -258,7 +258,7 @@ namespace Hidden
 
         void writeActualContent(int count, string path)
         {
-            int startOffset = count * 288 + 20 + 288;
+            int startOffset = 32 + count * 288;
             int k = 0;
             using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
             {

@@ -110,5 +110,30 @@ namespace Hidden.Tests
             for (int k = 0; k < 2; k++)
                 Assert.Equal(contents[k], File.ReadAllBytes(names[k]));
         }
+
+        [Fact]
+        public void PackedFolderUnpacksToTheSameFiles()
+        {
+            string[] names = { "in/a.txt", "in/sub/b.txt" };
+            byte[][] contents = { Bytes(21, 5), Bytes(40, 6) };
+            Directory.CreateDirectory("in/sub");
+            for (int k = 0; k < 2; k++)
+                File.WriteAllBytes(names[k], contents[k]);
+
+            typeof(Form1).GetField("outputPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, "out.dat");
+            int count = (int)Call("writeIndex", "in", 0);
+            Call("writeActualContent", count, "out.dat");
+            Directory.Delete("in", true);
+
+            byte[] archive = File.ReadAllBytes("out.dat");
+            Assert.Equal(2, count);
+            Assert.Equal(32, BitConverter.ToInt32(archive, 32 + 260));
+            Assert.Equal(21, BitConverter.ToInt32(archive, 32 + 264));
+
+            Call("unpack", "out.dat");
+
+            for (int k = 0; k < 2; k++)
+                Assert.Equal(contents[k], File.ReadAllBytes(names[k]));
+        }
     }
 }
