@@ -216,22 +216,22 @@ namespace Hidden
             using (FileStream fs = new FileStream(outputPath, FileMode.OpenOrCreate, FileAccess.Write))
             {
                 long offset = 32 + (startFile * 288);
-                long znamo_sta_je_ovo = offset + 256;
+                long fieldsOffset = offset + 256;
                 fs.WriteByte(0x98);
                 fs.WriteByte(0x0D);
                 for (int i = 0; i < files.Length; i++)
                 {
                     fs.Seek(offset, SeekOrigin.Begin);
                     fs.Write(Encoding.UTF8.GetBytes(files[i].ToCharArray()), 0, files[i].Length);
-                    fs.Seek(znamo_sta_je_ovo + 4, SeekOrigin.Begin);
+                    fs.Seek(fieldsOffset + 4, SeekOrigin.Begin);
                     FileInfo fi = new FileInfo(files[i]);
                     byte[] tmp = INT2LE(Convert.ToInt32(closest16(fi.Length)));
                     fs.Write(tmp, 0, 4);
-                    fs.Seek(znamo_sta_je_ovo + 8, SeekOrigin.Begin);
+                    fs.Seek(fieldsOffset + 8, SeekOrigin.Begin);
                     tmp = INT2LE(Convert.ToInt32(fi.Length));
                     fs.Write(tmp, 0, 4);
                     offset += 288;
-                    znamo_sta_je_ovo += 288;
+                    fieldsOffset += 288;
                     startFile++;
                 }
 
@@ -267,8 +267,8 @@ namespace Hidden
                     byte[] filename = new byte[96];
                     fs.Seek(32 + (k * 288), SeekOrigin.Begin);
                     fs.Read(filename, 0, 96);
-                    string path2 = processtxtName(filename);
-                    BinaryReader r = new BinaryReader(File.Open(path2, FileMode.Open));
+                    string name = processtxtName(filename);
+                    BinaryReader r = new BinaryReader(File.Open(name, FileMode.Open));
                     byte[] tmp = new byte[r.BaseStream.Length];
                     tmp = r.ReadBytes(Convert.ToInt32(r.BaseStream.Length));
                     fs.Seek(startOffset, SeekOrigin.Begin);
@@ -279,7 +279,7 @@ namespace Hidden
                     fs.Write(INT2LE(startOffset), 0, 4);
 
 
-                    FileInfo fi = new FileInfo(path2);
+                    FileInfo fi = new FileInfo(name);
                     startOffset += Convert.ToInt32(closest16(Convert.ToInt32(fi.Length)));
                     k++;
                 }
@@ -328,24 +328,24 @@ namespace Hidden
         void unpackStone(string path)
         {
             long offset = 48381;
-            long count = 9;
+            long entryOffset = 9;
             long offsetlast = 48389;
             if (File.Exists(path))
             {
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    while (count < offset)
+                    while (entryOffset < offset)
                     {
-                        fs.Seek(count, SeekOrigin.Begin);
+                        fs.Seek(entryOffset, SeekOrigin.Begin);
                         int idlen = fs.ReadByte();
                         byte[] filename = new byte[idlen];
                         fs.Read(filename, 0, idlen);
-                        count += idlen;
+                        entryOffset += idlen;
                         string name = processtxtName(filename);
                         byte[] tmp = new byte[4];
                         fs.Read(tmp, 0, 4);
                         int size = tmp[0] + (tmp[1] << 8) + (tmp[2] << 16) + (tmp[3] << 24);
-                        count = fs.Position + 9;
+                        entryOffset = fs.Position + 9;
                         fs.Seek(offsetlast, SeekOrigin.Begin);
                         if (!Directory.Exists(Path.GetDirectoryName(name)))
                             Directory.CreateDirectory(Path.GetDirectoryName(name));
