@@ -210,7 +210,6 @@ namespace Hidden
         }
         int writeIndex(string dir, int startFile)
         {
-            string[] dirs = null;
             string[] files = Directory.GetFiles(dir);
 
             using (FileStream fs = new FileStream(outputPath, FileMode.OpenOrCreate, FileAccess.Write))
@@ -222,7 +221,7 @@ namespace Hidden
                 for (int i = 0; i < files.Length; i++)
                 {
                     fs.Seek(offset, SeekOrigin.Begin);
-                    fs.Write(Encoding.UTF8.GetBytes(files[i].ToCharArray()), 0, files[i].Length);
+                    fs.Write(Encoding.UTF8.GetBytes(files[i]), 0, files[i].Length);
                     fs.Seek(fieldsOffset + 4, SeekOrigin.Begin);
                     FileInfo fi = new FileInfo(files[i]);
                     byte[] tmp = INT2LE(Convert.ToInt32(closest16(fi.Length)));
@@ -237,7 +236,7 @@ namespace Hidden
 
             }
 
-            dirs = Directory.GetDirectories(dir);
+            string[] dirs = Directory.GetDirectories(dir);
             foreach (string subDir in dirs)
             {
                 startFile = writeIndex(subDir, startFile);
@@ -269,8 +268,7 @@ namespace Hidden
                     fs.Read(filename, 0, 96);
                     string name = processtxtName(filename);
                     BinaryReader r = new BinaryReader(File.Open(name, FileMode.Open));
-                    byte[] tmp = new byte[r.BaseStream.Length];
-                    tmp = r.ReadBytes(Convert.ToInt32(r.BaseStream.Length));
+                    byte[] tmp = r.ReadBytes(Convert.ToInt32(r.BaseStream.Length));
                     fs.Seek(startOffset, SeekOrigin.Begin);
                     fs.Write(tmp, 0, tmp.Length);
 
@@ -280,7 +278,7 @@ namespace Hidden
 
 
                     FileInfo fi = new FileInfo(name);
-                    startOffset += Convert.ToInt32(closest16(Convert.ToInt32(fi.Length)));
+                    startOffset += Convert.ToInt32(closest16(fi.Length));
                     k++;
                 }
             }
